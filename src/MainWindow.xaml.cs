@@ -117,6 +117,7 @@ public partial class MainWindow : Window
         SelectedLanguageCode.Text = language == "uk" ? "UA" : language == "ru" ? "RU" : "EN";
         NewsTitle.Text = Tr("NewsTitle");
         NewsDescription.Text = Tr("NewsDescription");
+        WebsiteText.Text = Tr("Website");
         FeaturesTitle.Text = Tr("Features");
         Feature1.Text = Tr("Feature1"); Feature2.Text = Tr("Feature2"); Feature3.Text = Tr("Feature3");
         PathTitle.Text = Tr("Path");
@@ -243,7 +244,7 @@ public partial class MainWindow : Window
                     // Without a known positive length, the bar stays at 0 and only the received
                     // megabytes change.
                     Progress.Value = total is > 0 ? received * 100.0 / total.Value : 0;
-                    Status.Text = $"Клиент: {received / 1048576.0:0} МБ" + (total.HasValue ? $" / {total.Value / 1048576.0:0} МБ ({Progress.Value:0.0}%)" : "") + $" · {speed:0.0} МБ/с";
+                    Status.Text = $"{Tr("ClientProgress")}{received / 1048576.0:0} МБ" + (total.HasValue ? $" / {total.Value / 1048576.0:0} МБ ({Progress.Value:0.0}%)" : "") + $" · {speed:0.0} МБ/с";
                 }
             }
             Say(Tr("Extract"));
