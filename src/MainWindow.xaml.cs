@@ -266,8 +266,8 @@ public partial class MainWindow : Window
             // "system/L2.exe".
             if (!entryList.Any(e => e.FullName.Replace('\\', '/').StartsWith("system/", StringComparison.OrdinalIgnoreCase)))
             {
-                var first = entryList.Select(e => e.FullName.Replace('\\', '/').Split('/')[0]).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                if (first.Count == 1) prefix = first[0] + "/";
+                var topFolders = entryList.Select(e => e.FullName.Replace('\\', '/').Split('/')[0]).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                if (topFolders.Count == 1) prefix = topFolders[0] + "/";
             }
             for (var index = 0; index < archive.Entries.Count; index++)
             {
